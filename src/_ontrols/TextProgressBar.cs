@@ -1,0 +1,111 @@
+using System.ComponentModel;
+using System.Drawing;
+using System.Windows;
+using System.Windows.Forms;
+
+namespace auxmic.Сontrols
+{
+    /// <summary>
+    /// Enhanced progress bar control for .Net, with several useful options related to text display.
+    /// </summary>
+    internal sealed partial class TextProgressBar : ProgressBar
+    {
+        #region Member Variables - Private
+
+        private Color textColor;
+
+        #endregion
+
+        #region Member Variables - Public Constructors
+
+        /// <summary>
+        /// Constructor for TextProgressBar class, sets initial values for control.
+        /// </summary>
+        public TextProgressBar()
+        {
+
+        }
+
+        #endregion
+
+        #region Overridden Default Member Variables
+
+        /// <summary>
+        /// Overrides Text member to clear base-class member
+        /// </summary>		
+        [Browsable(true)]
+        [EditorBrowsable(EditorBrowsableState.Always)]
+        public override string Text
+        {
+            get
+            {
+                return "";
+            }
+            set
+            {
+                return;
+            }
+        }
+
+        /// <summary>
+        /// Overrides Font member with a fixed font.
+        /// </summary>
+        [Browsable(true)]
+        [EditorBrowsable(EditorBrowsableState.Always)]
+        public override Font Font
+        {
+            get
+            {
+                return new Font("Verdana", 11.0f);
+            }
+            set
+            {
+                return;
+            }
+        }
+        #endregion
+
+        #region Events and Callbacks
+
+        /// <summary>
+        /// Override of WndProc, used for custom message processing.
+        /// </summary>
+        /// <param name="m">Message for processing.</param>
+        protected override void WndProc(ref Message m)
+        {
+            switch (m.Msg)
+            {
+                case 15:
+                    if ((m.WParam).ToInt32() == 1)
+                    {
+                        CustomDraw();
+                    }
+                    break;
+
+            }
+            base.WndProc(ref m);
+        }
+        #endregion
+
+        #region New Properties
+
+        /// <summary>
+        /// Gets or sets the Color property for progress bar text.
+        /// </summary>
+        [Browsable(true)]
+        [EditorBrowsable(EditorBrowsableState.Always)]
+        public Color TextColor
+        {
+            get
+            {
+                return textColor;
+            }
+            set
+            {
+                textColor = value;
+            }
+        }
+
+        #endregion
+    }
+}
