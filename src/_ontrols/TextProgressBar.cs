@@ -85,6 +85,21 @@ namespace auxmic.Сontrols
             }
             base.WndProc(ref m);
         }
+
+        /// <summary>
+        /// Draws the progress as percent text, centred on the control.
+        /// </summary>
+        private void CustomDraw()
+        {
+            using (Graphics graphics = CreateGraphics())
+            using (Font font = Font)
+            using (Brush brush = new SolidBrush(TextColor))
+            {
+                string text = string.Format("{0}%", (Value - Minimum) * 100 / (Maximum - Minimum));
+                SizeF size = graphics.MeasureString(text, font);
+                graphics.DrawString(text, font, brush, (Width - size.Width) / 2, (Height - size.Height) / 2);
+            }
+        }
         #endregion
 
         #region New Properties
