@@ -58,6 +58,7 @@ namespace auxmic
 			// is searched.
 			masterClips = new ObservableCollection<Clip>((string.IsNullOrEmpty(dir) ? Directory.GetFiles(".") : Directory.GetFiles(dir))
 				.Where(f => Path.GetFileName(f).StartsWith(prefix) && !f.EndsWith(".lq.wav"))
+				.OrderBy(f => Path.GetFileName(f), StringComparer.Ordinal)
 				.Select(f => new Clip(f, master)));
 			// The first matching file becomes the master and starts its window at zero. With no
 			// match, master stays null.

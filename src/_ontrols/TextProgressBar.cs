@@ -73,17 +73,14 @@ namespace auxmic.Сontrols
         /// <param name="m">Message for processing.</param>
         protected override void WndProc(ref Message m)
         {
+            base.WndProc(ref m);
             switch (m.Msg)
             {
                 case 15:
-                    if ((m.WParam).ToInt32() == 1)
-                    {
-                        CustomDraw();
-                    }
+                    CustomDraw();
                     break;
 
             }
-            base.WndProc(ref m);
         }
 
         /// <summary>
