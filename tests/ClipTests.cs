@@ -11,13 +11,18 @@ using Xunit;
 
 namespace auxmic.Tests
 {
-    public class ClipTests
+    public class ClipTests : IDisposable
     {
         private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
 
         public ClipTests()
         {
             FileCache.CacheRootPath = dir + Path.DirectorySeparatorChar;
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
         }
 
         private static float[] Noise(int seed, int count)
@@ -79,6 +84,7 @@ namespace auxmic.Tests
             Assert.EndsWith(".checker.wav", saved);
             synchronizer.Save(clip, saved);
             Assert.Equal(Frames(rec, 592560, 480000), Frames(saved));
+            File.Delete(saved);
         }
 
         [Fact]
@@ -108,6 +114,7 @@ namespace auxmic.Tests
             synchronizer.Cancel(clip);
             Assert.True(clip.Cancelled);
             Assert.Empty(synchronizer.LQClips);
+            WaitFor(() => clip.MatchMakingDone);
 
             synchronizer.Cancel(synchronizer.Master);
             Assert.Null(synchronizer.MasterClips);

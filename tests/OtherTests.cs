@@ -26,6 +26,7 @@ namespace auxmic.Tests
             var name = Path.Combine(FileCache.CacheRootPath, "name.wav");
             Assert.EndsWith("name.0000.TMP", FileCache.GetTempFilename(name));
             Assert.EndsWith("name.0001.TMP", FileCache.GetTempFilename(name));
+            Directory.Delete(FileCache.CacheRootPath, true);
         }
 
         [Fact]
