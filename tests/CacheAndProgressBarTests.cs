@@ -8,7 +8,7 @@ using Xunit;
 
 namespace auxmic.Tests
 {
-    public class OtherTests
+    public class CacheAndProgressBarTests
     {
         [Fact]
         public void FileCacheStoresRemovesAndClears()
