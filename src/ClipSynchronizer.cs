@@ -47,6 +47,7 @@ namespace auxmic
 			}
 			if (masterFilename == null)
 			{
+				master = null;
 				masterClips = null;
 				return;
 			}

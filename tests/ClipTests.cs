@@ -117,6 +117,7 @@ namespace auxmic.Tests
             WaitFor(() => clip.MatchMakingDone);
 
             synchronizer.Cancel(synchronizer.Master);
+            Assert.Null(synchronizer.Master);
             Assert.Null(synchronizer.MasterClips);
         }
 
