@@ -35,7 +35,9 @@ namespace Example
             {
                 synchronizer.AddLQ(filename);
             }
-            while (synchronizer.LQClips.Any(clip => !clip.MatchMakingDone || clip.SyncOngoing))
+            // Waits until each clip is matched and, where it was found, checked.
+            while (synchronizer.LQClips.Any(clip => !clip.MatchMakingDone || clip.SyncOngoing
+                || (clip.WindowStartTime.HasValue && !clip.IsPerfectMatch && !clip.IsOutOfSync)))
             {
                 Thread.Sleep(100);
             }

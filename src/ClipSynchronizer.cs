@@ -88,16 +88,19 @@ namespace auxmic
 			// Clip.ChunkSize.
 			var delay = syncParams == null || syncParams.DelayInSeconds == null ? Clip.ChunkSize : syncParams.DelayInSeconds.Value;
 			var t = clip.SetMasterAsync(delay);
-			lqClips.Add(clip);
-
-			// One background loop serves all LQ clips, and it starts only when none is already
-			// running.
-			if (syncTaskLQ == null)
+			lock (lqClips)
 			{
-				// The scheduler is captured on the first add. It uses the UI context when one
-				// exists and the default scheduler otherwise.
-				this.mainThread = SynchronizationContext.Current != null ? TaskScheduler.FromCurrentSynchronizationContext() : TaskScheduler.Default;
-				syncTaskLQ = Task.Factory.StartNew(SyncLQClips);
+				lqClips.Add(clip);
+
+				// One background loop serves all LQ clips, and it starts only when none is already
+				// running.
+				if (syncTaskLQ == null)
+				{
+					// The scheduler is captured on the first add. It uses the UI context when one
+					// exists and the default scheduler otherwise.
+					this.mainThread = SynchronizationContext.Current != null ? TaskScheduler.FromCurrentSynchronizationContext() : TaskScheduler.Default;
+					syncTaskLQ = Task.Factory.StartNew(SyncLQClips);
+				}
 			}
 		}
 
@@ -116,7 +119,10 @@ namespace auxmic
 				if (lqClips != null)
 				{
 					clip.IsPerfectMatch = false;
-					lqClips.Remove(clip);
+					lock (lqClips)
+					{
+						lqClips.Remove(clip);
+					}
 				}
 			}
 		}
@@ -124,25 +130,34 @@ namespace auxmic
 
 		private void SyncLQClips()
 		{
-			// This polls every 100 ms until every clip has finished matchmaking. Each pass starts
-			// sync for matched clips that are not cancelled, busy, out of sync or already perfect.
-			while (lqClips.Any(clip => clip.MatchMakingDone == false))
+			// This polls every 100 ms until a pass begins with every clip done with matchmaking. Each
+			// pass starts sync for matched clips that are not cancelled, busy, out of sync or already perfect.
+			bool pending;
+			do
 			{
-				foreach (var clip in lqClips.Where(clip => clip.MatchMakingDone == true
-				                                           && clip.SyncOngoing == false 
-				                                           && clip.IsOutOfSync == false
-				                                           && clip.IsPerfectMatch == false
-				                                           && clip.WindowStartTime.HasValue 
-														   && clip.Cancelled == false))
+				lock (lqClips)
 				{
-					var task = clip.SynchronizeAsync(syncParams);
+					pending = lqClips.Any(clip => clip.MatchMakingDone == false);
+					foreach (var clip in lqClips.Where(clip => clip.MatchMakingDone == true
+					                                           && clip.SyncOngoing == false 
+					                                           && clip.IsOutOfSync == false
+					                                           && clip.IsPerfectMatch == false
+					                                           && clip.WindowStartTime.HasValue 
+															   && clip.Cancelled == false))
+					{
+						var task = clip.SynchronizeAsync(syncParams);
+					}
+
+					if (!pending)
+					{
+						// Clearing this lets the next AddLQ start a fresh loop.
+						syncTaskLQ = null;
+					}
 				}
 
 				Thread.Sleep(100);
 			}
-
-			// Clearing this lets the next AddLQ start a fresh loop.
-			syncTaskLQ = null;
+			while (pending);
 		}
 
 

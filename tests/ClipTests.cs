@@ -76,6 +76,8 @@ namespace auxmic.Tests
             synchronizer.AddLQ(cut);
             var clip = synchronizer.LQClips.Single();
             WaitFor(() => clip.MatchMakingDone);
+            // A lone clip is checked once its matchmaking is done.
+            WaitFor(() => clip.IsPerfectMatch);
 
             Assert.Equal(rec, synchronizer.Master.ToString());
             Assert.Equal(new[] { "rec.wav", "rec_2.wav" }, synchronizer.MasterClips.Select(c => Path.GetFileName(c.ToString())));
