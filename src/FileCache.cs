@@ -180,6 +180,7 @@ namespace auxmic
             }
             catch (Exception)
             {
+                result = string.Empty;
             }
 
             return result;
