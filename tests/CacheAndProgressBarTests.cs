@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using auxmic.Сontrols;
 using Xunit;
@@ -46,6 +47,15 @@ namespace auxmic.Tests
                 }
                 var pixels = Enumerable.Range(0, bar.Width * bar.Height).Select(i => screen.GetPixel(i % bar.Width, i / bar.Width));
                 Assert.Contains(pixels, p => p.R > 200 && p.G < 80 && p.B < 80);
+
+                // An empty range paints without dividing by zero.
+                Exception painting = null;
+                ThreadExceptionEventHandler handler = (sender, e) => painting = e.Exception;
+                Application.ThreadException += handler;
+                bar.Maximum = bar.Minimum;
+                bar.Refresh();
+                Application.ThreadException -= handler;
+                Assert.Null(painting);
             }
         }
     }

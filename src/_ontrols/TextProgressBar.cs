@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows;
@@ -13,6 +14,8 @@ namespace auxmic.Сontrols
         #region Member Variables - Private
 
         private Color textColor;
+
+        private static readonly Font fixedFont = new Font("Verdana", 11.0f);
 
         #endregion
 
@@ -56,7 +59,7 @@ namespace auxmic.Сontrols
         {
             get
             {
-                return new Font("Verdana", 11.0f);
+                return fixedFont;
             }
             set
             {
@@ -89,12 +92,11 @@ namespace auxmic.Сontrols
         private void CustomDraw()
         {
             using (Graphics graphics = CreateGraphics())
-            using (Font font = Font)
             using (Brush brush = new SolidBrush(TextColor))
             {
-                string text = string.Format("{0}%", (Value - Minimum) * 100 / (Maximum - Minimum));
-                SizeF size = graphics.MeasureString(text, font);
-                graphics.DrawString(text, font, brush, (Width - size.Width) / 2, (Height - size.Height) / 2);
+                string text = string.Format("{0}%", (Value - Minimum) * 100 / Math.Max(1, Maximum - Minimum));
+                SizeF size = graphics.MeasureString(text, Font);
+                graphics.DrawString(text, Font, brush, (Width - size.Width) / 2, (Height - size.Height) / 2);
             }
         }
         #endregion
