@@ -171,6 +171,7 @@ namespace auxmic
 		{
 			var file = Path.GetTempFileName();
 			var newName = file.Replace(".tmp", ".checker.wav");
+			File.Move(file, newName);
 			Debug.WriteLine(newName);
 			return newName;
 		}
