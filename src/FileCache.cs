@@ -156,25 +156,25 @@ namespace auxmic
         internal static string GetTempFilename(string filename)
         {
             string result;
-            string directoty;
-            string filename2;
+            string directory;
+            string nameWithoutExtension;
             int num;
             result = string.Empty;
             try
             {
-                directoty = Path.GetDirectoryName(filename);
-                filename2 = Path.GetFileNameWithoutExtension(filename);
+                directory = Path.GetDirectoryName(filename);
+                nameWithoutExtension = Path.GetFileNameWithoutExtension(filename);
                 num = 0;
                 while (true)
                 {
-                    result = Path.ChangeExtension(Path.Combine(directoty, filename2), $"{num:0000}{TempExtension}");
+                    result = Path.ChangeExtension(Path.Combine(directory, nameWithoutExtension), $"{num:0000}{TempExtension}");
                     if (File.Exists(result) == false)
                         break;
 
                     num++;
                 }
 
-                result = Path.ChangeExtension(Path.Combine(directoty, filename2), $"{num:0000}{TempExtension}");
+                result = Path.ChangeExtension(Path.Combine(directory, nameWithoutExtension), $"{num:0000}{TempExtension}");
                 File.Create(result).Close();
                 File.SetAttributes(result, FileAttributes.Temporary | FileAttributes.NotContentIndexed | FileAttributes.Compressed);
             }
