@@ -87,7 +87,7 @@ namespace auxmic
 			// When there are no params or no DelayInSeconds, the delay falls back to
 			// Clip.ChunkSize.
 			var delay = syncParams == null || syncParams.DelayInSeconds == null ? Clip.ChunkSize : syncParams.DelayInSeconds.Value;
-			var t = clip.SetMasterAsync(delay);
+			clip.SetMasterAsync(delay);
 			lock (lqClips)
 			{
 				lqClips.Add(clip);
@@ -145,7 +145,7 @@ namespace auxmic
 					                                           && clip.WindowStartTime.HasValue 
 															   && clip.Cancelled == false))
 					{
-						var task = clip.SynchronizeAsync(syncParams);
+						clip.SynchronizeAsync(syncParams);
 					}
 
 					if (!pending)
